@@ -70,6 +70,7 @@ namespace Fix_HDA.Tests
             string table =
                 SystemClass + " 1024 28 -\n" +                                 // no hardware IDs
                 UsbClass + " 1024 43 PCI\\VEN_10DE&DEV_10F9\n" +               // an HDA hardware ID in another class
+                SystemClass + " 1024 10 PCI\\VEN_10DE&DEV_1AEC\n" +            // a USB 3.1 hardware ID in another class
                 SystemClass + " 8 0 PCI\\VEN_10DE&DEV_10F9\n" +                // a healthy HDA device
                 UsbClass + " 8 0 PCI\\VEN_10DE&DEV_1AEC\n";                    // a healthy USB 3.1 controller
 
