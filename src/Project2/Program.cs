@@ -334,7 +334,6 @@ namespace Win7Finger
                                         SetupDiSetClassInstallParams(info, ref devdata, ref PropChangeParams, (uint)Marshal.SizeOf(PropChangeParams));
                                         CheckError("SetupDiSetClassInstallParams");
                                         SetupDiChangeState(info, ref devdata);
-                                        int result = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                             Thread.Sleep(2000);
 
@@ -344,7 +343,6 @@ namespace Win7Finger
                                         SetupDiSetClassInstallParams(info, ref devdata, ref PropChangeParams, (uint)Marshal.SizeOf(PropChangeParams));
                                         CheckError("SetupDiSetClassInstallParams");
                                         SetupDiChangeState(info, ref devdata);
-                                        result = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                     }
                                     return;
@@ -415,7 +413,6 @@ namespace Win7Finger
                                         SetupDiSetClassInstallParams(info, ref devdata, ref PropChangeParams, (uint)Marshal.SizeOf(PropChangeParams));
                                         CheckError("SetupDiSetClassInstallParams");
                                         SetupDiChangeState(info, ref devdata);
-                                        int result = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                         Thread.Sleep(2000);
 
@@ -425,7 +422,6 @@ namespace Win7Finger
                                         SetupDiSetClassInstallParams(info, ref devdata, ref PropChangeParams, (uint)Marshal.SizeOf(PropChangeParams));
                                         CheckError("SetupDiSetClassInstallParams");
                                         SetupDiChangeState(info, ref devdata);
-                                        result = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                     }
                                     return;
@@ -484,7 +480,6 @@ namespace Win7Finger
                                         SetupDiRemoveDevice(info, ref devdata);
                                         Thread.Sleep(2000);
                                         SetupDiChangeState(info, ref devdata);
-                                        int result = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                     }
                                     return;
