@@ -290,11 +290,11 @@ namespace Win7Finger
 
         static void FixDevice(String HW_ID, Guid class_guid )
         {
-            Guid a = new Guid();
+            Guid anyClass = new Guid();
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref a, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref anyClass, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs");
                 string name;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -370,11 +370,11 @@ namespace Win7Finger
         #region FIX
         static void FixNH50Ax_HDA()
         {
-            Guid a = new Guid();
+            Guid anyClass = new Guid();
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref a, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref anyClass, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs");
                 string name;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -447,11 +447,11 @@ namespace Win7Finger
         }
         static void FixNH50Ax_USB31()
         {
-            Guid a = new Guid();
+            Guid anyClass = new Guid();
             IntPtr info = IntPtr.Zero;
             try
             {
-                info = SetupDiGetClassDevsW(ref a, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                info = SetupDiGetClassDevsW(ref anyClass, null, IntPtr.Zero, DIGCF_ALLCLASSES);
                 CheckError("SetupDiGetClassDevs");
                 string name;
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
